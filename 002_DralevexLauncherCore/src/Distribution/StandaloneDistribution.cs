@@ -129,7 +129,7 @@ public sealed class StandaloneDistribution : IDistribution, IFileSource
                   ?? throw new Install.InstallException("The game is not installed.", true);
 
         // If something is off, say so plainly.
-        var v = await Engine.Verify(cheap: false, null, ct);
+        var v = await Engine.Verify(full: true, null, ct);
         if (!v.Ok)
         {
             Storage.Log.Warn($"integrity check failed: {v.Bad.Count} damaged, {v.Extra.Count} foreign");

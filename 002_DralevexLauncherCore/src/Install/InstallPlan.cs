@@ -9,5 +9,5 @@ namespace Dralevex.Launcher.Core.Install;
 public enum InstallPhase { Preparing, Downloading, Verifying, Finalizing, Repairing, Done }
 
 /// <summary>One thing that happened. Enough to draw a bar and say what is going on.</summary>
-public readonly record struct InstallProgress(InstallPhase Phase, long Done, long Total, int Files,
-                                              string? Path = null, string? Note = null);
+public readonly record struct InstallProgress(InstallPhase Phase, long Done, long Total,
+                                              string? Path = null, double Rate = 0);

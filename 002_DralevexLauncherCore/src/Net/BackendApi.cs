@@ -17,7 +17,7 @@ public sealed class BackendException : Exception
     /// Only transient failures are retryable; RetryAfter, when present, is a hint for the
     /// rate-limited case.
     /// </summary>
-    public bool Retryable => Kind is FailureKind.Network or FailureKind.Timeout or FailureKind.RateLimited;
+    public bool Retryable => Kind is FailureKind.Offline or FailureKind.Server or FailureKind.RateLimited;
 }
 
 /// <summary>
