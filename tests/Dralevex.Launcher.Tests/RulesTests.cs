@@ -1,5 +1,8 @@
 using System.Text;
 using System.Text.Json;
+using Dralevex.Launcher.Core.Auth;
+using Dralevex.Launcher.Core.Distribution;
+using Dralevex.Launcher.Core.Install;
 using Dralevex.Launcher.Core.Releases;
 using Dralevex.Launcher.Core.Storage;
 
@@ -101,5 +104,28 @@ public sealed class RulesTests
         var id = LauncherSettings.Load().InstallId;
         Assert.Matches("^[A-Za-z0-9_-]{32}$", id);
         Assert.Equal(id, LauncherSettings.Load().InstallId);
+    }
+
+    [Fact]
+    public void The_install_folder_is_never_the_saves_or_the_launchers_own_folder()
+    {
+        string home = Temp.Dir(), saves = Path.Combine(home, "Dralevex Beta"), launcher = Path.Combine(home, "Launcher");
+        Assert.Contains("saves", InstallLocation.Check(saves, saves, launcher));
+        Assert.Contains("saves", InstallLocation.Check(Path.Combine(saves, "Game") + "/", saves, launcher));
+        Assert.Contains("launcher", InstallLocation.Check(Path.Combine(launcher, "Game"), saves, launcher));
+        Assert.Null(InstallLocation.Check(Path.Combine(home, "Dralevex Beta Game"), saves, launcher));
+    }
+
+    [Fact]
+    public async Task Steam_owns_the_files_and_its_sign_in_is_not_here_yet()
+    {
+        string dir = Temp.Dir();
+        var steam = new SteamDistribution(dir);
+        Assert.Equal(GameAction.Unavailable, (await steam.Inspect(default)).Action);
+        File.WriteAllText(Path.Combine(dir, "Dralevex.exe"), "");
+        Assert.Equal(GameAction.Play, (await steam.Inspect(default)).Action);
+        Assert.Contains("Steam", (await Assert.ThrowsAsync<InvalidOperationException>(() => steam.InstallOrUpdate(null, default))).Message);
+        Assert.Contains("Verify integrity", (await Assert.ThrowsAsync<InvalidOperationException>(() => steam.Repair(null, default))).Message);
+        Assert.Contains("arrives with the Steam release", (await Assert.ThrowsAsync<NotSupportedException>(() => new SteamTicketAuth().SignIn("x", default))).Message);
     }
 }
