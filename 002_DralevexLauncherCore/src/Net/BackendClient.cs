@@ -133,7 +133,7 @@ public sealed class BackendClient
     private static async Task<T> Guard<T>(Func<Task<T>> call, CancellationToken ct)
     {
         try { return await call(); }
-        catch (Exception e) when (e is HttpRequestException or IOException
+        catch (Exception e) when (e is HttpRequestException or HttpIOException
                                       || (e is TaskCanceledException && !ct.IsCancellationRequested))
         {
             throw new BackendException(FailureKind.Offline,
@@ -145,7 +145,7 @@ public sealed class BackendClient
     {
         ErrorBody? body = null;
         try { body = await res.Content.ReadFromJsonAsync<ErrorBody>(ct); }
-        catch (Exception e) when (e is JsonException or NotSupportedException or HttpRequestException or IOException) { }
+        catch (Exception e) when (e is JsonException or NotSupportedException or HttpRequestException or HttpIOException) { }
         int status = (int)res.StatusCode;
         string code = body?.Error ?? "";
         FailureKind kind = status >= 500 ? FailureKind.Server
