@@ -5,6 +5,7 @@
 //   --news DIR          news.json (a list of items) and their images
 //   --invite CODE[,MAX_INSTALLS[,BETA_ENDS_ISO8601]]   an invite (repeatable; default 1 install, 30 days)
 //   --closed            the Closed Beta is closed
+//   --key PEM           the release signing key (default release-key.pem beside the program)
 using Dralevex.Backend.StandIn;
 
 var opt = new Dictionary<string, List<string>>();
