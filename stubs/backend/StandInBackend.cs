@@ -15,6 +15,8 @@ public sealed class StandInBackend
     /// <summary>The key id that the launcher's environment.json pins the stand-in's public key under.</summary>
     public const string KeyId = "local-1";
 
+    private static readonly TimeSpan AccessLifetime = TimeSpan.FromHours(1);
+
     private readonly object _gate = new();
     private readonly Dictionary<string, Invite> _invites = new();
     private readonly Dictionary<string, Session> _byRefresh = new(), _byAccess = new(), _retired = new();
@@ -29,8 +31,6 @@ public sealed class StandInBackend
     }
 
     public bool Closed { get; set; }
-    public TimeSpan AccessLifetime { get; set; } = TimeSpan.FromHours(1);
-    public string MinLauncher { get; set; } = "1.0.0";
 
     public void AddInvite(string code, int maxInstalls, DateTimeOffset betaEndsAt)
     {
@@ -52,7 +52,7 @@ public sealed class StandInBackend
         var manifest = new Dictionary<string, object>
         {
             ["schema"] = 1, ["product"] = "dralevex", ["channel"] = channel, ["platform"] = platform,
-            ["version"] = version, ["build"] = build, ["seq"] = seq, ["min_launcher"] = MinLauncher,
+            ["version"] = version, ["build"] = build, ["seq"] = seq, ["min_launcher"] = "1.0.0",
             ["released_at"] = DateTimeOffset.UtcNow, ["expires_at"] = DateTimeOffset.UtcNow.AddDays(7),
             ["launch"] = new Dictionary<string, object> { ["exe"] = exe }, ["files"] = list,
             ["total_size"] = list.Sum(f => (long)f["size"]), ["label"] = "Closed Beta " + version,
