@@ -63,6 +63,7 @@ public sealed class RulesTests
         Assert.Equal(0, SignedManifest.CompareVersions("1.2", "1.2.0+build.7"));
         Assert.Equal(1, SignedManifest.CompareVersions("1.10.0", "1.9.9"));
         Assert.Equal(-1, SignedManifest.CompareVersions("1.0.0-alpha", "1.0.0-beta"));
+        Assert.Equal(1, SignedManifest.CompareVersions("1.0.0-beta.10", "1.0.0-beta.9"));
     }
 
     [Fact]

@@ -154,7 +154,8 @@ public sealed partial class InstallEngine
         // where the currently-played files live, for hard linking
         string? currentDir = current != null ? VersionDir(current.Build) : null;
 
-        long done = 0;
+        // The rate counts only fetched bytes, not files reused or already present.
+        long done = 0, fetched = 0;
         var meter = new Meter();
         foreach (var f in m.Files)
         {
@@ -181,8 +182,8 @@ public sealed partial class InstallEngine
 
             await Download(m, f, dst, source, got =>
                 progress.Report(new InstallProgress(InstallPhase.Downloading, done + got, m.TotalSize, f.Path,
-                    meter.Rate(done + got))), ct);
-            done += f.Size;
+                    meter.Rate(fetched + got))), ct);
+            done += f.Size; fetched += f.Size;
         }
 
         // verify the whole thing before we let the launcher near it

@@ -187,9 +187,17 @@ public static partial class SignedManifest
         if (pa == pb) return 0;
         if (pa == "") return 1;                    // no pre-release > any pre-release
         if (pb == "") return -1;
-        // Pre-release tags are compared as whole strings, ordinally. For example, "beta.10" sorts
-        // before "beta.2".
-        return string.CompareOrdinal(pa, pb) < 0 ? -1 : 1;
+        // Pre-release tags are compared field by field: numeric fields as numbers and below text
+        // fields, text fields ordinally, and a tag that runs out first sorts first. For example,
+        // "beta.2" sorts before "beta.10", and "beta" before "beta.1".
+        var (fa, fb) = (pa.Split('.'), pb.Split('.'));
+        for (int i = 0; i < Math.Min(fa.Length, fb.Length); i++)
+        {
+            bool na = long.TryParse(fa[i], out var x), nb = long.TryParse(fb[i], out var y);
+            int d = na && nb ? x.CompareTo(y) : na ? -1 : nb ? 1 : string.CompareOrdinal(fa[i], fb[i]);
+            if (d != 0) return Math.Sign(d);
+        }
+        return Math.Sign(fa.Length - fb.Length);
     }
 
     public static string Utf8(byte[] b) => System.Text.Encoding.UTF8.GetString(b);

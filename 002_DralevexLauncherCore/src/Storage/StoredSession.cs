@@ -32,8 +32,9 @@ public sealed class StoredSession
         {
             // Unreadable is the same as absent: start signed out rather than
             // refusing to run. Deleted, because a file that could not be
-            // decrypted may have been copied from another account or machine.
-            Delete();
+            // decrypted may have been copied from another account or machine;
+            // kept after an I/O error, which may pass (another instance writing it).
+            if (e is not IOException) Delete();
             return null;
         }
     }
