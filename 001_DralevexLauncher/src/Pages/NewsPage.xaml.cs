@@ -13,6 +13,7 @@ namespace Dralevex.Launcher.Pages;
 public partial class NewsPage
 {
     private readonly LauncherController _c;
+    private NewsItem? _shown;
 
     public NewsPage(LauncherController c)
     {
@@ -50,6 +51,7 @@ public partial class NewsPage
     private async void Show(NewsItem n)
     {
         Article.Visibility = Visibility.Visible;
+        _shown = n;
         AKind.Text = (string)new NewsKindLabel()
             .Convert(n.Kind, typeof(string), null, CultureInfo.CurrentCulture);
         ATitle.Text = n.Title;
@@ -83,10 +85,10 @@ public partial class NewsPage
         }
 
         // Hidden first so an item without an image, or one whose image fails, never shows the
-        // previous article's picture.
+        // previous article's picture; an image that arrives after another article was picked is dropped.
         AImage.Visibility = Visibility.Collapsed;
         string? path = n.Image;
-        if (path is { Length: > 0 } && await _c.NewsImage(path) is { } bytes)
+        if (path is { Length: > 0 } && await _c.NewsImage(path) is { } bytes && ReferenceEquals(_shown, n))
         {
             try
             {
