@@ -38,8 +38,9 @@ public sealed class StandInBackend
     }
 
     /// <summary>Serves the files of a folder as the one release: listed, hashed and signed.</summary>
-    public void Publish(string folder, string version, long seq, string exe, string channel = "beta", string platform = "windows-x64")
+    public void Publish(string folder, string version, long seq, string exe)
     {
+        const string channel = "beta", platform = "windows-x64";
         folder = Path.GetFullPath(folder);
         var files = Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)
             .Select(p => Path.GetRelativePath(folder, p).Replace('\\', '/')).Order(StringComparer.Ordinal).ToList();
