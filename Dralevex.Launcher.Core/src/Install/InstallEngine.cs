@@ -311,10 +311,10 @@ public sealed partial class InstallEngine
     {
         // Null entries come from a first install with no previous build. Names are sanitized to
         // match the folder names on disk.
-        var keep2 = keep.Where(x => x != null).Select(x => Sanitize(x!)).ToHashSet();
+        var keepDirs = keep.Where(x => x != null).Select(x => Sanitize(x!)).ToHashSet();
         if (Directory.Exists(Versions))
             foreach (var d in Directory.GetDirectories(Versions))
-                if (!keep2.Contains(Path.GetFileName(d))) TryDelete(d);
+                if (!keepDirs.Contains(Path.GetFileName(d))) TryDelete(d);
         if (Directory.Exists(Staging))
             foreach (var d in Directory.GetDirectories(Staging)) TryDelete(d);
         TryDelete(Path.Combine(Root, "trash"));
