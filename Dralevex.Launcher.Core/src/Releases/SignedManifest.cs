@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using NSec.Cryptography;
 
@@ -7,22 +8,22 @@ namespace Dralevex.Launcher.Core.Releases;
 
 public sealed class ReleaseManifest
 {
-    [System.Text.Json.Serialization.JsonPropertyName("schema")] public int Schema { get; init; }
-    [System.Text.Json.Serialization.JsonPropertyName("product")] public string Product { get; init; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("channel")] public string Channel { get; init; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("platform")] public string Platform { get; init; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("version")] public string Version { get; init; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("build")] public string Build { get; init; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("seq")] public long Seq { get; init; }
-    [System.Text.Json.Serialization.JsonPropertyName("min_launcher")] public string MinLauncher { get; init; } = "1.0.0";
-    [System.Text.Json.Serialization.JsonPropertyName("supported_clients")] public string[] SupportedClients { get; init; } = [];
-    [System.Text.Json.Serialization.JsonPropertyName("released_at")] public DateTimeOffset ReleasedAt { get; init; }
-    [System.Text.Json.Serialization.JsonPropertyName("expires_at")] public DateTimeOffset? ExpiresAt { get; init; }
-    [System.Text.Json.Serialization.JsonPropertyName("launch")] public LaunchSpec? Launch { get; init; }
-    [System.Text.Json.Serialization.JsonPropertyName("files")] public ManifestFile[] Files { get; init; } = [];
-    [System.Text.Json.Serialization.JsonPropertyName("total_size")] public long TotalSize { get; init; }
-    [System.Text.Json.Serialization.JsonPropertyName("label")] public string Label { get; init; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("installer")] public string? Installer { get; init; }
+    [JsonPropertyName("schema")] public int Schema { get; init; }
+    [JsonPropertyName("product")] public string Product { get; init; } = "";
+    [JsonPropertyName("channel")] public string Channel { get; init; } = "";
+    [JsonPropertyName("platform")] public string Platform { get; init; } = "";
+    [JsonPropertyName("version")] public string Version { get; init; } = "";
+    [JsonPropertyName("build")] public string Build { get; init; } = "";
+    [JsonPropertyName("seq")] public long Seq { get; init; }
+    [JsonPropertyName("min_launcher")] public string MinLauncher { get; init; } = "1.0.0";
+    [JsonPropertyName("supported_clients")] public string[] SupportedClients { get; init; } = [];
+    [JsonPropertyName("released_at")] public DateTimeOffset ReleasedAt { get; init; }
+    [JsonPropertyName("expires_at")] public DateTimeOffset? ExpiresAt { get; init; }
+    [JsonPropertyName("launch")] public LaunchSpec? Launch { get; init; }
+    [JsonPropertyName("files")] public ManifestFile[] Files { get; init; } = [];
+    [JsonPropertyName("total_size")] public long TotalSize { get; init; }
+    [JsonPropertyName("label")] public string Label { get; init; } = "";
+    [JsonPropertyName("installer")] public string? Installer { get; init; }
 }
 
 public sealed class ManifestException : Exception
